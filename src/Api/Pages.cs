@@ -85,7 +85,7 @@ public static class Pages
         // instead of none.
         var audienceName = labels && audience != null && lists["audiences"]![audience] != null ? audience : "";
         var occasionName = labels && occasion != null && lists["occasions"]![occasion] != null ? occasion : "";
-        var speeches = SiteData.ListSpeeches(connection, leader["id"]!.GetValue<string>(), 1, 20, "date_desc", audience: audienceName, occasion: occasionName);
+        var speeches = SiteData.ListSpeeches(connection, leader["id"]!.GetValue<string>(), 1, 20, "date_desc", null, null, audience: audienceName, occasion: occasionName);
         return new JsonObject
         {
             ["leader"] = leader.DeepClone(),

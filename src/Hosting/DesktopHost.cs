@@ -56,7 +56,7 @@ public sealed class DesktopHost : IDisposable
         Users = new UserDatabase(Paths.UserDbPath);
         // Seeds the built-in leaders only into an empty leader table, so user edits are kept on
         // later starts.
-        if (!Leaders.List(all: true).Any()) Leaders.SeedDefaults();
+        if (Sql.Scalar(Content.Connection, "SELECT COUNT(*) FROM leaders") == 0) Leaders.SeedDefaults();
 
         // Must run before the search writer opens, so live index links are consistent before
         // anything reads them.

@@ -176,7 +176,7 @@ public sealed class UpdateService : IDisposable
             try
             {
                 using var client = Client(TimeSpan.FromMinutes(30));
-                var bytes = await client.DownloadAsync(manifest.App.DownloadUrl);
+                var bytes = await client.DownloadAsync(manifest.App.DownloadUrl, null, CancellationToken.None);
                 // A missing hash is treated as a mismatch, so an installer is never announced
                 // without a matching SHA-256; the comparison ignores case and surrounding spaces.
                 if (string.IsNullOrWhiteSpace(manifest.App.Sha256) ||

@@ -27,7 +27,7 @@ public static partial class PersianNormalizer
         return new string(chars);
     }
 
-    public static string ToPersianDigits(string value)
+    public static string ToPersianDigits(this string value)
     {
         if (string.IsNullOrEmpty(value)) return value;
         var chars = value.ToCharArray();
@@ -36,7 +36,7 @@ public static partial class PersianNormalizer
         return new string(chars);
     }
 
-    public static string ToPersianDigits(int value) => ToPersianDigits(value.ToString(System.Globalization.CultureInfo.InvariantCulture));
+    public static string ToPersianDigits(this int value) => ToPersianDigits(value.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
     /// <summary>
     /// Returns "" for null. FormKC folds presentation forms first, then diacritics and tatweel are

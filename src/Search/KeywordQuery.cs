@@ -208,7 +208,7 @@ public static partial class KeywordQuery
     public static List<Query> ExactPhraseClauses(string field, string phrase)
     {
         return EzafeVariants(phrase)
-            .Select(variant => (Query?)QueryBuilder.MatchPhrase(field, QueryBuilder.Tokens(field, variant), 0))
+            .Select(variant => (Query?)QueryBuilder.MatchPhrase(field, QueryBuilder.Tokens(field, variant), 0, 1f))
             .OfType<Query>()
             .ToList();
     }
@@ -255,7 +255,7 @@ public static partial class KeywordQuery
     private static Query NearPhrase(string field, string phrase, int slop)
     {
         return AnyOf(ArticleVariants(phrase)
-            .Select(variant => (Query?)QueryBuilder.MatchPhrase(field, QueryBuilder.Tokens(field, variant), slop))
+            .Select(variant => (Query?)QueryBuilder.MatchPhrase(field, QueryBuilder.Tokens(field, variant), slop, 1f))
             .OfType<Query>()
             .ToList());
     }

@@ -13,10 +13,10 @@ namespace Dorvitix.Core.Search;
 public static class QueryBuilder
 {
     /// <summary>
-    /// Any narrowed scope searches "content"; only SearchScope.All searches "body". The "_exact"
+    /// Any narrowed scope searches "content"; only SearchScope.Document searches "body". The "_exact"
     /// suffix is appended by callers.
     /// </summary>
-    public static string TextField(SearchScope scope) => scope != SearchScope.All ? "content" : "body";
+    public static string TextField(SearchScope scope) => scope != SearchScope.Document ? "content" : "body";
 
     public static BuiltQuery Build(SearchRequest request, string leaderId, BookFilter? books = null)
     {
@@ -63,7 +63,7 @@ public static class QueryBuilder
         List<string> result = [];
         if (request.Mode == SearchMode.Advanced)
         {
-            var (positives, quoted) = AdvancedLogic.PositiveTerms(AdvancedLogic.RequestGroups(request.Advanced, request.AdvancedTranslated).groups);
+            var (positives, quoted) = AdvancedLogic.PositiveTerms(AdvancedLogic.RequestGroups(request.Advanced, request.AdvancedTranslated).Groups);
             result.AddRange(positives);
             result.AddRange(quoted);
             // In advanced mode the typed variant is added whole but not tokenized.
@@ -350,7 +350,7 @@ public static class QueryBuilder
         // The leader restriction is always applied, whatever else the filter contains.
         outer.Add(new TermQuery(new Term("leaderId", leaderId)), Occur.MUST);
 
-        if (request.Scope != SearchScope.All)
+        if (request.Scope != SearchScope.Document)
             outer.Add(new TermQuery(new Term("scope", request.Scope == SearchScope.Paragraph ? "paragraph" : "sentence")), Occur.MUST);
 
         if (books.Only is not null)

@@ -24,7 +24,7 @@ public sealed class SearchService(
     public SearchResponse Search(SearchRequest request)
     {
         var clock = Stopwatch.StartNew();
-        var allLeaders = leaders.List(includeInactive: false);
+        var allLeaders = leaders.List(includeDisabled: false);
         var selected = request.LeaderIds.Count == 0
             ? allLeaders.ToList()
             : request.LeaderIds.Select(id => allLeaders.FirstOrDefault(leader => leader.Id == id)).OfType<Leader>().ToList();
