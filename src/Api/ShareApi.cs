@@ -12,7 +12,7 @@ public static class ShareApi
         // Non-string ids are dropped and duplicates removed before the cap, so up to 25 distinct
         // ids are looked up; missing ids simply get no entry in the output.
         var ids = (JsonNode.Parse(body)?["ids"] as JsonArray)?
-            .Select(id => id?.GetValue<string>())
+            .Select(id => id is JsonValue value && value.TryGetValue<string>(out var text) ? text : null)
             .OfType<string>()
             .Distinct(StringComparer.Ordinal)
             .Take(25)
