@@ -17,7 +17,7 @@ app.Run(async context =>
 {
     var request = context.Request;
     var answer = await host.Api.HandleAsync(request.Method, new Uri(request.GetEncodedUrl()),
-        () => new StreamReader(request.Body).ReadToEndAsync());
+        new StreamReader(request.Body).ReadToEndAsync);
     context.Response.StatusCode = answer.Status;
     context.Response.ContentType = answer.ContentType;
     await context.Response.Body.WriteAsync(answer.Body);
