@@ -303,7 +303,11 @@ public static class QueryBuilder
         }
         var pattern = flexible ? WordForms.FormsPattern(word) : null;
         if (pattern is not null)
+        {
             spellings.Add(new RegexpQuery(new Term(exact, WordForms.ToAppTerm(pattern))));
+            // The written forms the pattern finds are marked too, as in a flexible phrase.
+            highlight?.AddPhrase([TokenTest.Pattern(WordForms.ToAppTerm(pattern), null)]);
+        }
         return KeywordQuery.AnyOf(spellings);
     }
 
@@ -359,9 +363,8 @@ public static class QueryBuilder
             foreach (var category in books.Only)
                 only.Add(new TermQuery(new Term("category", category)), Occur.SHOULD);
             outer.Add(only, Occur.MUST);
-            // A whitelist of categories returns early. Date range, excluded categories and speech
-            // ids are then not applied at all.
-            return outer;
+            // A whitelist of categories is applied with the date range and speech ids below; its
+            // excluded-category list is empty.
         }
         if (DateFilter(request) is { } dateRange)
             outer.Add(dateRange, Occur.MUST);

@@ -174,25 +174,25 @@ public sealed class SearchIndexWriter : IDisposable
         // Unit ids combine speech id, scope and position, e.g. "s1:sentence:3", so paragraph 3 and
         // sentence 3 stay distinct.
         AddCommon(doc, record, $"{record.Id}:{scope}:{position}");
-        doc.Add(new StringField("scope", scope, Field.Store.NO));
-        doc.Add(new Int32Field("position", position, Field.Store.NO));
+        doc.Add(new StringField("scope", scope, Field.Store.YES));
+        doc.Add(new Int32Field("position", position, Field.Store.YES));
         AddText(doc, "content", content);
         return doc;
     }
 
     private static void AddCommon(Document doc, SpeechRecord record, string id)
     {
-        doc.Add(new StringField("id", id, Field.Store.NO));
-        doc.Add(new StringField("speechId", record.Id, Field.Store.NO));
+        doc.Add(new StringField("id", id, Field.Store.YES));
+        doc.Add(new StringField("speechId", record.Id, Field.Store.YES));
         doc.Add(new SortedDocValuesField("speechId_dv", new BytesRef(record.Id)));
-        doc.Add(new StringField("leaderId", record.LeaderId, Field.Store.NO));
-        doc.Add(new TextField("title", record.Title ?? "", Field.Store.NO));
+        doc.Add(new StringField("leaderId", record.LeaderId, Field.Store.YES));
+        doc.Add(new TextField("title", record.Title ?? "", Field.Store.YES));
         doc.Add(new TextField("title_exact", record.Title ?? "", Field.Store.YES));
         // Missing titles become an empty value so every document carries a title_raw sort value.
         doc.Add(new SortedDocValuesField("title_raw", new BytesRef(record.Title ?? "")));
-        doc.Add(new StringField("category", record.Category ?? "", Field.Store.NO));
-        doc.Add(new StringField("dateJalali", record.DateJalali ?? "", Field.Store.NO));
-        doc.Add(new StringField("dateGregorian", record.DateGregorian ?? "", Field.Store.NO));
+        doc.Add(new StringField("category", record.Category ?? "", Field.Store.YES));
+        doc.Add(new StringField("dateJalali", record.DateJalali ?? "", Field.Store.YES));
+        doc.Add(new StringField("dateGregorian", record.DateGregorian ?? "", Field.Store.YES));
 
         // Date stored three ways:
         //   dateGregorian_sort: numeric doc value used for sorting.
@@ -208,9 +208,9 @@ public sealed class SearchIndexWriter : IDisposable
         // apart from a real date in dateGregorian_sort alone.
         doc.Add(new NumericDocValuesField("hasDate_sort", dateNum > 0 ? 1L : 0L));
 
-        doc.Add(new StringField("sourceUrl", record.SourceUrl ?? "", Field.Store.NO));
-        doc.Add(new StringField("audioUrl", record.AudioUrl ?? "", Field.Store.NO));
-        doc.Add(new StringField("videoUrl", record.VideoUrl ?? "", Field.Store.NO));
+        doc.Add(new StringField("sourceUrl", record.SourceUrl ?? "", Field.Store.YES));
+        doc.Add(new StringField("audioUrl", record.AudioUrl ?? "", Field.Store.YES));
+        doc.Add(new StringField("videoUrl", record.VideoUrl ?? "", Field.Store.YES));
     }
 
     private static void AddText(Document doc, string field, string value)
