@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Dorvitix.Core.Api;
@@ -97,19 +96,12 @@ public sealed class Corpus : IDisposable
             },
             related = new[] { new object[] { "k1", "k2", 0.9, new[] { 0, 1, 7 } } },
         };
-        host.Index.LoadBundle(Gzip(bundle));
-        host.Index.LoadQuran(Gzip(new
+        host.Index.LoadBundle(TestHost.Gzip(bundle));
+        host.Index.LoadQuran(TestHost.Gzip(new
         {
             surahs = new[] { new object[] { 1, "الفاتحة", 7 } },
             ayahs = new[] { new object?[] { 1, 1, "بِسْمِ اللَّهِ", "به نام خدا" }, new object?[] { 1, 2, "الْحَمْدُ لِلَّهِ", null } },
         }));
-    }
-
-    static byte[] Gzip(object value)
-    {
-        using var output = new MemoryStream();
-        using (var gzip = new GZipStream(output, CompressionLevel.Fastest)) gzip.Write(JsonSerializer.SerializeToUtf8Bytes(value));
-        return output.ToArray();
     }
 
     public void Dispose() => Test.Dispose();

@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Dorvitix.Core.Data;
@@ -25,15 +24,12 @@ public sealed class SearchCorpus : IDisposable
         // Audience and occasion labels come with an index bundle, as a content update loads them.
         var profiles = new[] { ("s2", "students", "o1"), ("s1", "workers", "o2"), ("s3", "students", "o2") }
             .Select(p => new object?[] { p.Item1, TextHash.BodyHash(Test.Host.Speeches.Get(p.Item1)!.Body), null, Array.Empty<object>(), new[] { p.Item2 }, new[] { p.Item3 } });
-        var bundle = JsonSerializer.SerializeToUtf8Bytes(new
+        Test.Host.Index.LoadBundle(TestHost.Gzip(new
         {
             format = 1, version = "v1", themes = Array.Empty<object>(), terms = Array.Empty<object>(), rels = Array.Empty<object>(),
             links = Array.Empty<object>(), cites = Array.Empty<object>(), related = Array.Empty<object>(), profiles,
             lists = new { audiences = new { students = "دانشجویان", workers = "کارگران" }, occasions = new { o1 = "دیدار", o2 = "درس" } }
-        });
-        using var gzipped = new MemoryStream();
-        using (var gzip = new GZipStream(gzipped, CompressionMode.Compress)) gzip.Write(bundle);
-        Test.Host.Index.LoadBundle(gzipped.ToArray());
+        }));
         Assert.Equal(6, Test.Host.Search.RebuildIndex());
     }
 

@@ -1,4 +1,6 @@
+using System.IO.Compression;
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using Dorvitix.Core.Api;
 using Dorvitix.Core.Data;
@@ -49,6 +51,14 @@ public sealed class TestHost : IDisposable
     public Task<JsonNode> Get(string pathAndQuery, int status = 200) => Json("GET", pathAndQuery, "", status);
 
     public Task<JsonNode> Post(string pathAndQuery, string body, int status = 200) => Json("POST", pathAndQuery, body, status);
+
+    /// <summary>A value as the gzipped JSON bundle IndexStore.LoadBundle and LoadQuran read.</summary>
+    public static byte[] Gzip(object value)
+    {
+        using var output = new MemoryStream();
+        using (var gzip = new GZipStream(output, CompressionLevel.Fastest)) gzip.Write(JsonSerializer.SerializeToUtf8Bytes(value));
+        return output.ToArray();
+    }
 
     public void Dispose()
     {
