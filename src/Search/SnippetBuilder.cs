@@ -16,7 +16,6 @@ public static partial class SnippetBuilder
 
     public static SearchSnippet Build(string text, string field, HighlightSpec spec, IReadOnlyList<string> terms, bool map)
     {
-        text ??= "";
         var tokens = Analyze(text, field);
         var marks = Marks(tokens, spec, map);
         var words = WordRegex().Matches(text).Select(match => (Start: match.Index, End: match.Index + match.Length)).ToArray();

@@ -25,12 +25,12 @@ public static class UpdateServer
         var app = builder.Build();
         JsonObject? Read(string name) =>
             File.Exists(Path.Combine(folder, name)) ? JsonNode.Parse(File.ReadAllText(Path.Combine(folder, name)))!.AsObject() : null;
-        List<(int Seq, JsonNode Change)> Changes() =>
-            (Read("content.json")?["changes"]?.AsArray() ?? []).Select((change, i) => (i + 1, change!)).ToList();
+        List<(int Seq, JsonNode Change)> Changes(JsonObject? content) =>
+            (content?["changes"]?.AsArray() ?? []).Select((change, i) => (i + 1, change!)).ToList();
 
         app.MapGet("/api/desktop/manifest", (long? cursor) =>
         {
-            var changes = Changes();
+            var changes = Changes(Read("content.json"));
             var (texts, deletes) = Collapse(changes.Where(c => c.Seq > (cursor ?? 0)));
             var index = Read("index.json");
             var manifest = new JsonObject
@@ -64,7 +64,8 @@ public static class UpdateServer
 
         app.MapGet("/api/desktop/content", (int? limit, long? cursor, string? sinceTime, string? includeMeta) =>
         {
-            var changes = Changes();
+            var content = Read("content.json");
+            var changes = Changes(content);
             // Without a cursor, sinceTime keeps the changes stamped later than it (deletes carry no stamp).
             var after = changes.Where(c => cursor is null
                 ? sinceTime is null || c.Change["updatedAt"] is null || DateTimeOffset.Parse((string)c.Change["updatedAt"]!) > DateTimeOffset.Parse(sinceTime)
@@ -72,7 +73,6 @@ public static class UpdateServer
             var page = after.Take(Math.Clamp(limit ?? 200, 1, 200)).ToList();
             var (upserts, deletes) = Collapse(page);
             var next = page.Count > 0 ? page[^1].Seq : Math.Max(cursor ?? 0, changes.Count);
-            var content = Read("content.json");
             return new JsonObject
             {
                 ["leaders"] = includeMeta == "1" ? content?["leaders"]?.DeepClone() ?? new JsonArray() : new JsonArray(),
