@@ -229,8 +229,9 @@ WHERE l.term_id = $id AND l.leader_id = $leader AND l.source IN {sources} {where
                 windowStart = Math.Max(0, evStart - Window);
                 windowEnd = Math.Min(paragraph.Length, evEnd + Window);
                 // The window's left edge moves forward to just after the next space, so the
-                // excerpt does not open mid-word. If no space follows, the raw edge stays.
-                if (windowStart > 0) { var space = paragraph.IndexOf(' ', windowStart); windowStart = space >= 0 ? space + 1 : windowStart; }
+                // excerpt does not open mid-word. If no space follows before the evidence, the raw
+                // edge stays.
+                if (windowStart > 0) { var space = paragraph.IndexOf(' ', windowStart); windowStart = space >= 0 && space < evStart ? space + 1 : windowStart; }
                 // The right edge moves back to the last space at or before it, but only when that
                 // space lies beyond the evidence. This keeps the evidence whole. For example,
                 // evEnd 50 plus Window 260 gives 310, which might snap back to 305.

@@ -23,7 +23,8 @@ public sealed class Corpus : IDisposable
         ["k3"] = "عدالت بی‌تاریخ.",
         ["c1"] = "فصل دوم درباره عدالت.",
         ["c2"] = "فصل نخست.",
-        ["a1"] = "عدالت نزد رهبر دوم.",
+        // Its evidence follows a stretch with no space, longer than the citation window.
+        ["a1"] = new string('ا', 300) + "عدالت نزد رهبر دوم.",
         ["o1"] = "صوت.",
     };
 
@@ -261,7 +262,9 @@ public class PageTests(Corpus corpus) : IClassFixture<Corpus>
         var narrowed = await test.Get("/api/page/term?id=justice&src=speeches&sort=old&year=2021");
         Assert.Equal((1, "old"), (I(narrowed["total"]), S(narrowed["sort"])));
         Assert.Equal("k1", S(narrowed["firstUse"]!["speechId"]));
-        Assert.Equal(["a1"], Ids((await test.Get("/api/page/term?id=justice&leader=" + A))["records"], "speechId"));
+        var other = (await test.Get("/api/page/term?id=justice&leader=" + A))["records"]!;
+        Assert.Equal(["a1"], Ids(other, "speechId"));
+        Assert.Equal(("… " + new string('ا', 260), "عدالت"), (S(other[0]!["before"]), S(other[0]!["evidence"])));
 
         Assert.Equal("/index/justice?leader=x%20y", S((await test.Get("/api/page/term?id=edalat-old&leader=x+y"))["redirect"]));
         await test.Get("/api/page/term?id=nothing", 404);
