@@ -13,6 +13,7 @@ public sealed class UpdateService : IDisposable
     private readonly DesktopHost _host;
     private readonly Timer _timer;
     private CancellationTokenSource? _running;
+    private Task? _applying;
     private readonly object _gate = new();
     private Status _status = new();
 
@@ -58,6 +59,8 @@ public sealed class UpdateService : IDisposable
         Set(status =>
         {
             status.CheckedAt = JalaliNow();
+            // An apply started while this check ran owns the state until it ends.
+            if (status.State == "applying") return;
             if (result.Error is not null)
             {
                 // A failed quiet check stays silent; it only undoes a "checking" state left by a
@@ -105,7 +108,7 @@ public sealed class UpdateService : IDisposable
         }
         // Read outside the lock but after it was assigned above, so it is not null here.
         var token = _running!.Token;
-        _ = Task.Run(async () =>
+        _applying = Task.Run(async () =>
         {
             try
             {
@@ -220,9 +223,10 @@ public sealed class UpdateService : IDisposable
     public void Dispose()
     {
         _timer.Dispose();
-        // Only cancels; the apply task reports the cancellation as a connection error through its
-        // catch.
+        // Cancels the running apply and waits for it, so the databases it writes are not closed
+        // under it; the apply reports the cancellation as a connection error through its catch.
         _running?.Cancel();
+        if (_applying is not null) Task.WaitAny(_applying);
     }
 
     public sealed class Status

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.Json.Nodes;
 using Dorvitix.Core.Data;
 using Microsoft.AspNetCore.Builder;
@@ -178,5 +179,49 @@ public class UpdateTests
         await test.Post("/api/app/update/apply", "");
         Assert.StartsWith("اتصال به سایت قطع شد", (await Until(test, "error", "done"))["error"]?.GetValue<string>());
         Assert.Equal("idle", (await test.Post("/api/app/update/dismiss", ""))["state"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task ACheckEndingDuringAnApplyLeavesItRunningAndClosingWaitsForIt()
+    {
+        using var test = new TestHost();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        await test.Post("/api/app/settings", $$"""{"updateServerUrl": "http://127.0.0.1:{{((IPEndPoint)listener.LocalEndpoint).Port}}"}""");
+        var updates = test.Host.Updates;
+
+        // The server holds every request; the check's is answered with a failure once the apply runs.
+        var check = updates.CheckAsync();
+        using (var connection = await listener.AcceptTcpClientAsync())
+        {
+            Assert.Equal("applying", updates.Apply().State);
+            await connection.GetStream().WriteAsync("HTTP/1.1 500 Error\r\nContent-Length: 0\r\n\r\n"u8.ToArray());
+            await check;
+        }
+        Assert.Equal("applying", updates.Current.State);
+
+        // The apply gets a page of texts; closing while it writes them waits until the apply has
+        // ended, and the written page is kept.
+        var page = new JsonObject
+        {
+            ["upserts"] = new JsonArray([.. Enumerable.Range(0, 100).Select(n => (JsonNode)new JsonObject
+            {
+                ["id"] = "p" + n, ["leaderId"] = Khamenei, ["title"] = "متن " + n, ["body"] = string.Concat(Enumerable.Repeat("سخن درباره عدالت و آزادی " + n + " ", 30)),
+            })]),
+            ["nextCursor"] = "1",
+        }.ToJsonString();
+        using (var connection = await listener.AcceptTcpClientAsync())
+        {
+            var stream = connection.GetStream();
+            await stream.ReadAsync(new byte[4096]);
+            await stream.WriteAsync(Encoding.UTF8.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {Encoding.UTF8.GetByteCount(page)}\r\n\r\n{page}"));
+            await Task.Delay(100);
+            // DesktopHost.Dispose stops the updates first, before the databases close.
+            updates.Dispose();
+            Assert.Equal("error", updates.Current.State);
+        }
+        test.Restart();
+        Assert.NotNull(test.Host.Speeches.Get("p99"));
+        listener.Stop();
     }
 }
