@@ -157,12 +157,12 @@ public static class ImportMapper
     {
         var direct = ReadValue(input, aliases);
         if (direct.ValueKind == JsonValueKind.String) return direct.GetString();
-        if (direct.ValueKind == JsonValueKind.Object && direct.TryGetProperty("url", out var url)) return url.GetString();
+        if (direct.ValueKind == JsonValueKind.Object && direct.TryGetProperty("url", out var url) && url.ValueKind == JsonValueKind.String) return url.GetString();
         if (input.ValueKind == JsonValueKind.Object && input.TryGetProperty("media", out var media)
             && media.ValueKind == JsonValueKind.Object && media.TryGetProperty(mediaKey, out var mediaValue))
         {
             if (mediaValue.ValueKind == JsonValueKind.String) return mediaValue.GetString();
-            if (mediaValue.ValueKind == JsonValueKind.Object && mediaValue.TryGetProperty("url", out var mediaUrl)) return mediaUrl.GetString();
+            if (mediaValue.ValueKind == JsonValueKind.Object && mediaValue.TryGetProperty("url", out var mediaUrl) && mediaUrl.ValueKind == JsonValueKind.String) return mediaUrl.GetString();
         }
         // At this point direct is not a string, so this returns null.
         return ToPlainString(direct);
@@ -229,8 +229,9 @@ public static class ImportMapper
     private static string? ReadTimestamp(JsonElement value)
     {
         if (value.ValueKind != JsonValueKind.String || string.IsNullOrWhiteSpace(value.GetString())) return null;
-        // Offsets in the input are kept and the result is converted to UTC in round-trip format.
-        return DateTime.TryParse(value.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var parsed)
+        // Offsets in the input are kept, a time without one is read as UTC, and the result is
+        // converted to UTC in round-trip format.
+        return DateTime.TryParse(value.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var parsed)
             ? parsed.ToUniversalTime().ToString("O")
             : null;
     }

@@ -43,6 +43,8 @@ public class LibraryTests(TestHost test) : IClassFixture<TestHost>
         Assert.Null(badDate.Record.DateJalali ?? badDate.Record.DateGregorian);
         Assert.Single(badDate.Warnings);
         Assert.Equal("بدون عنوان", Map("""{"body":"متن"}""").Record.Title);
+        var media = Map("""{"title":"t","audio":{"url":5},"media":{"audio":"https://example.org/a.mp3","video":{"url":{}}}}""").Record;
+        Assert.Equal(("https://example.org/a.mp3", null), (media.AudioUrl, media.VideoUrl));
     }
 
     [Fact]
