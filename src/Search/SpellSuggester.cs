@@ -49,14 +49,15 @@ public static class SpellSuggester
         var parts = new List<string>();
         for (var i = 0; i < tokens.Count; i++)
         {
-            // The best single-word option is added even when a run starting at this word also
-            // yields a phrase, so parts can hold both.
+            // Each word is replaced by its best single-word option, or kept as typed when it has
+            // none, unless a run starting at it yields a phrase.
             var single = SuggestCorrections(tokens[i]);
-            if (single.Length > 0)
-                parts.Add(single[0]);
+            var part = single.Length > 0 ? single[0] : tokens[i];
+            var covered = 1;
 
             // A run of common misspelled words must be seen together: "نجربت بد" forms no
-            // phrase, yet its corrections form "تجربه بد", which must win.
+            // phrase, yet its corrections form "تجربه بد", which must win. The longest run that
+            // yields a phrase replaces all of its words.
             for (var size = 2; size <= MaxShingle && i + size <= tokens.Count; size++)
             {
                 var run = tokens.GetRange(i, size);
@@ -67,11 +68,14 @@ public static class SpellSuggester
 
                 var best = RunOption(searcher, field, run, SuggestCorrections);
                 if (best != null)
-                    parts.Add(best);
+                    (part, covered) = (best, size);
             }
+            parts.Add(part);
+            i += covered - 1;
         }
 
-        return parts.Count > 0 ? string.Join(' ', parts) : null;
+        // A query with nothing to correct gets no suggestion.
+        return parts.SequenceEqual(tokens) ? null : string.Join(' ', parts);
     }
 
     // Prefers, word by word, the nearest option, picking from the phrases the index

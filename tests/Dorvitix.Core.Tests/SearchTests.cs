@@ -170,6 +170,8 @@ public class SearchTests(SearchCorpus corpus) : IClassFixture<SearchCorpus>
         Assert.Empty(result["groups"]![0]!["items"]!.AsArray());
         Assert.Equal("اقتصاد", result["suggestion"]!.GetValue<string>());
         Assert.Null((await corpus.Search(new { query = "اقتصاد" }))["suggestion"]);
+        // Two misspelled words corrected into an indexed phrase, with the correct word kept.
+        Assert.Equal("اقتصاد تولید ملی", (await corpus.Search(new { query = "اقتصاد تولیذ ملس" }))["suggestion"]!.GetValue<string>());
         Assert.Equal("اقتصاد", corpus.Test.Host.Search.Suggest(new SearchRequest { Query = "اقتصاذ", Scope = SearchScope.Sentence }));
     }
 
