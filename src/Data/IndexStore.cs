@@ -155,6 +155,7 @@ public sealed class IndexStore
                 }
             }
 
+            var links = 0;
             using (var insert = Prepare("INSERT OR IGNORE INTO index_links (term_id, speech_id, paragraph, ev_start, ev_end, sublabel, salience, is_def) VALUES ($a, $b, $c, $d, $e, $f, $g, $h)", 8))
             foreach (var link in root.GetProperty("links").EnumerateArray())
             {
@@ -165,7 +166,7 @@ public sealed class IndexStore
                     continue;
                 }
 
-                Run(insert, termIds[termIndex], link[1].GetString(), link[2].GetInt32(), link[3].GetInt32(), link[4].GetInt32(), link[5].GetString(), link[6].GetInt32(), link[7].GetInt32());
+                links += Run(insert, termIds[termIndex], link[1].GetString(), link[2].GetInt32(), link[3].GetInt32(), link[4].GetInt32(), link[5].GetString(), link[6].GetInt32(), link[7].GetInt32());
             }
 
             using (var insert = Prepare("INSERT INTO text_citations (speech_id, paragraph, kind, surah, ayah_from, ayah_to, speaker, origin, poet, ev_start, ev_end, quote)\n" +
@@ -195,7 +196,7 @@ public sealed class IndexStore
             var counts = new IndexCounts
             {
                 Terms = termIds.Count,
-                Links = root.GetProperty("links").GetArrayLength(),
+                Links = links,
                 Texts = root.GetProperty("profiles").GetArrayLength(),
                 Citations = root.GetProperty("cites").GetArrayLength(),
             };
@@ -288,7 +289,7 @@ public sealed class IndexStore
         return command;
     }
 
-    private static void Run(SqliteCommand command, params object?[] values)
+    private static int Run(SqliteCommand command, params object?[] values)
     {
         for (var i = 0; i < values.Length; i++)
         {
@@ -296,7 +297,7 @@ public sealed class IndexStore
             command.Parameters[i].Value = values[i] ?? DBNull.Value;
         }
 
-        command.ExecuteNonQuery();
+        return command.ExecuteNonQuery();
     }
 
     private static string? Str(JsonElement value) => value.ValueKind == JsonValueKind.String ? value.GetString() : null;

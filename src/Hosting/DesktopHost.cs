@@ -58,11 +58,21 @@ public sealed class DesktopHost : IDisposable
         // later starts.
         if (Sql.Scalar(Content.Connection, "SELECT COUNT(*) FROM leaders") == 0) Leaders.SeedDefaults();
 
-        // Must run before the search writer opens, so live index links are consistent before
-        // anything reads them.
-        PrepareData();
+        try
+        {
+            // Must run before the search writer opens, so live index links are consistent before
+            // anything reads them.
+            PrepareData();
 
-        _writer = new SearchIndexWriter(Paths.SpeechesIndexPath, Paths.UnitsIndexPath, false);
+            _writer = new SearchIndexWriter(Paths.SpeechesIndexPath, Paths.UnitsIndexPath, false);
+        }
+        catch
+        {
+            // The databases opened above are released before the failure reaches the caller.
+            Users.Dispose();
+            Content.Dispose();
+            throw;
+        }
         Search = new SearchService(_writer, Speeches, Leaders);
         Updater = new ContentUpdater(Content, Speeches, Leaders, ContentSettings, Search, Index, Paths.SyncJournalPath);
         Api = new LocalApi(this);
@@ -126,14 +136,14 @@ public sealed class DesktopHost : IDisposable
 
     public void Log(Exception error)
     {
-        // Logging must not throw; IO failures are swallowed so error reporting cannot cause a new
-        // failure.
+        // Logging must not throw; IO and access failures are swallowed so error reporting cannot
+        // cause a new failure.
         try
         {
             Directory.CreateDirectory(Paths.LogDirectory);
             File.AppendAllText(Path.Combine(Paths.LogDirectory, "errors.log"), $"[{DateTime.Now:O}] {error}\n\n");
         }
-        catch (IOException) { }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
     }
 
     public void Dispose()

@@ -171,7 +171,8 @@ public static partial class PersianHighlighter
 
     private static string ApplyMarks(string escaped, string pattern)
     {
-        try { return Regex.Replace(escaped, "(" + pattern + ")", "<mark>$1</mark>", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant); }
+        // Entities of the escaped text are matched first and kept whole, so no mark lands inside one.
+        try { return Regex.Replace(escaped, "(&#?[a-z0-9]+;)|(" + pattern + ")", match => match.Groups[1].Success ? match.Value : $"<mark>{match.Value}</mark>", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant); }
         catch (ArgumentException) { return escaped; }
     }
 
