@@ -213,7 +213,8 @@ public class UpdateTests
         using (var connection = await listener.AcceptTcpClientAsync())
         {
             var stream = connection.GetStream();
-            await stream.ReadAsync(new byte[4096]);
+            // Answered once the apply's request has arrived.
+            _ = await stream.ReadAsync(new byte[4096]);
             await stream.WriteAsync(Encoding.UTF8.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {Encoding.UTF8.GetByteCount(page)}\r\n\r\n{page}"));
             await Task.Delay(100);
             // DesktopHost.Dispose stops the updates first, before the databases close.
