@@ -232,7 +232,7 @@ public static class ImportMapper
         // Offsets in the input are kept, a time without one is read as UTC, and the result is
         // converted to UTC in round-trip format.
         return DateTime.TryParse(value.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var parsed)
-            ? parsed.ToUniversalTime().ToString("O")
+            ? parsed.ToString("O")
             : null;
     }
 
