@@ -138,7 +138,7 @@ public static class SearchRequestParser
         if (request.Mode == SearchMode.Advanced && groupProblem is { } p)
         {
             issues.Add(new SearchIssue("advanced",
-                p.Item1 == AdvancedLogic.Problem.Empty ? EmptyAdvanced : OnlyExcluded));
+                p.Problem == AdvancedLogic.Problem.Empty ? EmptyAdvanced : OnlyExcluded));
         }
 
         if (request.Mode != SearchMode.Keyword && hasClause)

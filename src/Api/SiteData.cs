@@ -207,18 +207,18 @@ public static class SiteData
         var rows = Sql.Rows(connection,
             "SELECT id, title, metadata_json FROM speeches WHERE book_id = $book ORDER BY book_order IS NULL, book_order, id",
             new { book = bookId },
-            reader => (reader.GetString(0), reader.GetString(1), Sql.Str(reader, 2)));
+            reader => (Id: reader.GetString(0), Title: reader.GetString(1), Metadata: Sql.Str(reader, 2)));
         var chapters = new JsonArray();
         for (int i = 0; i < rows.Count; i++)
         {
             // Missing, malformed or non-object metadata yields null here, and each field below
             // then falls back to its default.
-            var meta = (ParseObject(rows[i].Item3)["book"] as JsonObject);
+            var meta = ParseObject(rows[i].Metadata)["book"] as JsonObject;
             chapters.Add(new JsonObject
             {
-                ["speechId"]  = rows[i].Item1,
+                ["speechId"]  = rows[i].Id,
                 ["order"]     = Number(meta?["order"]) ?? i,
-                ["title"]     = rows[i].Item2,
+                ["title"]     = rows[i].Title,
                 ["part"]      = meta?["part"] as JsonValue is { } part && part.TryGetValue<string>(out var partText) ? partText : null,
                 ["startPage"] = Number(meta?["startPage"]) ?? 0,
                 ["endPage"]   = Number(meta?["endPage"]) ?? 0,

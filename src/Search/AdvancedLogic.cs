@@ -41,16 +41,16 @@ public static class AdvancedLogic
     {
         var rows = (new[]
             {
-                (AdvancedRowType.Exact, advanced.ExactPhrase, translated?.ExactPhrase),
-                (AdvancedRowType.All, advanced.AllWords, translated?.AllWords),
-                (AdvancedRowType.Any, advanced.AnyWords, translated?.AnyWords),
-                (AdvancedRowType.None, advanced.ExcludedWords, translated?.ExcludedWords)
+                (Type: AdvancedRowType.Exact, Text: advanced.ExactPhrase, Translated: translated?.ExactPhrase),
+                (Type: AdvancedRowType.All, Text: advanced.AllWords, Translated: translated?.AllWords),
+                (Type: AdvancedRowType.Any, Text: advanced.AnyWords, Translated: translated?.AnyWords),
+                (Type: AdvancedRowType.None, Text: advanced.ExcludedWords, Translated: translated?.ExcludedWords)
             })
             .Select(item => new AdvancedRow
             {
-                Type = item.Item1,
-                Text = item.Item2 ?? "",
-                Translated = string.IsNullOrWhiteSpace(item.Item3) ? null : item.Item3
+                Type = item.Type,
+                Text = item.Text ?? "",
+                Translated = string.IsNullOrWhiteSpace(item.Translated) ? null : item.Translated
             })
             .Where(FilledRow)
             .ToList();

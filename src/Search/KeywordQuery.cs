@@ -334,7 +334,7 @@ public static partial class KeywordQuery
         Query eachWord;
         if (tokens.Count == 1)
         {
-            eachWord = PerTerm(tokens[0].Item1);
+            eachWord = PerTerm(tokens[0].Term);
         }
         else
         {
@@ -348,7 +348,7 @@ public static partial class KeywordQuery
 
             foreach (var token in tokens)
             {
-                words.Add(PerTerm(token.Item1), all ? Occur.MUST : Occur.SHOULD);
+                words.Add(PerTerm(token.Term), all ? Occur.MUST : Occur.SHOULD);
             }
 
             eachWord = words;
@@ -365,7 +365,7 @@ public static partial class KeywordQuery
 
     private static Query AnyTerm(string field, string text)
     {
-        return AnyOf(QueryBuilder.Tokens(field, text).Select(token => (Query)new TermQuery(new Term(field, token.Item1))).ToList());
+        return AnyOf(QueryBuilder.Tokens(field, text).Select(token => (Query)new TermQuery(new Term(field, token.Term))).ToList());
     }
 
     // One term over several fields, scored as a disjunction by max with the document

@@ -14,9 +14,8 @@ public static class SpellSuggester
         if (string.IsNullOrWhiteSpace(query))
             return null;
 
-        // Only the text of each token is kept; each entry is a tuple and its first item is the
-        // term.
-        var tokens = QueryBuilder.Tokens(field, query).Select(token => token.Item1).ToList();
+        // Only the text of each token is kept, not its position.
+        var tokens = QueryBuilder.Tokens(field, query).Select(token => token.Term).ToList();
         if (tokens.Count == 0)
             return null;
 
