@@ -98,8 +98,8 @@ public sealed class LocalApi
         using var db = _host.Content.OpenReader();
         switch (parts)
         {
-            case ["api", "media", "leader", var imgSlug]:
-                var bytes = SiteData.LeaderImage(db, imgSlug);
+            case ["api", "media", "leader", var leaderId]:
+                var bytes = SiteData.LeaderImage(db, leaderId);
                 return bytes == null ? ApiResponse.NotFound() : new ApiResponse(200, ImageType(bytes), bytes);
 
             case ["api", "app", "bootstrap"]:
@@ -229,10 +229,10 @@ public sealed class LocalApi
                         ? Math.Clamp(zoom, 0.75, 2.0) : cur.Zoom,
                     AutoCheckUpdates = node["autoCheck"] is JsonValue checkValue && checkValue.TryGetValue<bool>(out var check)
                         ? check : cur.AutoCheckUpdates,
-                    UpdateServerUrl = node["updateServerUrl"]?.GetValue<string>() is string repoText
-                            && Uri.TryCreate(repoText.Trim(), UriKind.Absolute, out var repo)
-                            && repo.Scheme is "https" or "http"
-                        ? repo.GetLeftPart(UriPartial.Authority) : cur.UpdateServerUrl,
+                    UpdateServerUrl = node["updateServerUrl"]?.GetValue<string>() is string serverText
+                            && Uri.TryCreate(serverText.Trim(), UriKind.Absolute, out var server)
+                            && server.Scheme is "https" or "http"
+                        ? server.GetLeftPart(UriPartial.Authority) : cur.UpdateServerUrl,
                     Theme = cur.Theme,
                     BodyFontSize = cur.BodyFontSize,
                     DataDirectory = cur.DataDirectory

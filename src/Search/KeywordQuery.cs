@@ -128,7 +128,7 @@ public static partial class KeywordQuery
     // One keyword: every word required across text and title, then the weighted steps; the
     // phrase steps only when the keyword has more than one word. Exact-phrase clauses go to
     // `named` unless the keyword is secondary, and the keyword's terms go to `highlight`.
-    public static Query Build(string term, string text, Role role, List<Query>? @named, HighlightSpec? highlight)
+    public static Query Build(string term, string text, Role role, List<Query>? named, HighlightSpec? highlight)
     {
         var phrase = KeywordPhrase(term);
         // For example, TitleExact gives 2000 for a typed keyword, 1000 for a primary one and 500
@@ -172,10 +172,10 @@ public static partial class KeywordQuery
             keyword.Add(Step(titlePhrases, Steps.TitleExact * scale), Occur.SHOULD);
             keyword.Add(Step(textPhrases, Steps.TextExact * scale), Occur.SHOULD);
             // Secondary keywords keep their phrase steps but do not add them to the named clauses.
-            if (role != Role.Secondary && @named is not null)
+            if (role != Role.Secondary && named is not null)
             {
-                @named.Add(titlePhrases);
-                @named.Add(textPhrases);
+                named.Add(titlePhrases);
+                named.Add(textPhrases);
             }
 
             keyword.Add(Step(NearPhrase(TitleField, phrase, NearSlop), Steps.TitleNear * scale), Occur.SHOULD);
@@ -427,11 +427,11 @@ public static partial class KeywordQuery
             var docFreq = (int)Math.Min(denominator, maxDocFreq);
             for (var i = 0; i < _terms.Length; i++)
             {
-                var boost = contexts[i].DocFreq == 0
+                var termQuery = contexts[i].DocFreq == 0
                     ? new TermQuery(_terms[i])
                     : new TermQuery(_terms[i], WithDocFreq(context, contexts[i], Math.Min(
                         reader.GetDocCount(_terms[i].Field), docFreq)));
-                disjuncts.Add(boost);
+                disjuncts.Add(termQuery);
             }
 
             return disjuncts;

@@ -63,9 +63,9 @@ public static class QueryBuilder
         List<string> result = [];
         if (request.Mode == SearchMode.Advanced)
         {
-            var (positives, quoted) = AdvancedLogic.PositiveTerms(AdvancedLogic.RequestGroups(request.Advanced, request.AdvancedTranslated).Groups);
-            result.AddRange(positives);
-            result.AddRange(quoted);
+            var (phrases, words) = AdvancedLogic.PositiveTerms(AdvancedLogic.RequestGroups(request.Advanced, request.AdvancedTranslated).Groups);
+            result.AddRange(phrases);
+            result.AddRange(words);
             // In advanced mode the typed variant is added whole but not tokenized.
             if (typedVariant is not null)
                 result.Add(typedVariant);
@@ -271,19 +271,19 @@ public static class QueryBuilder
         var keywordPhrase = KeywordQuery.KeywordPhrase(string.Join(' ', words));
         // The ExactPhraseClauses are ORed together. This same query is recorded in named, so
         // exact-phrase reporting ignores the flexible alternative.
-        var reversed = KeywordQuery.AnyOf(KeywordQuery.ExactPhraseClauses(exact, keywordPhrase));
-        named?.Add(reversed);
+        var exactPhrase = KeywordQuery.AnyOf(KeywordQuery.ExactPhraseClauses(exact, keywordPhrase));
+        named?.Add(exactPhrase);
         foreach (var variant in KeywordQuery.EzafeVariants(keywordPhrase))
             highlight?.AddPhrase(Tokens(exact, variant));
         if (!flexible)
-            return reversed;
+            return exactPhrase;
         var flexiblePhrase = FlexiblePhraseSpan(exact, words, formsPerWord, highlight);
         // FlexiblePhraseSpan returns null for more than eight words, or when a word has no pattern
         // and no index parts. In that case only the exact phrase is used.
         if (flexiblePhrase is null)
-            return reversed;
+            return exactPhrase;
         BooleanQuery phrase = new() { MinimumNumberShouldMatch = 1 };
-        phrase.Add(reversed, Occur.SHOULD);
+        phrase.Add(exactPhrase, Occur.SHOULD);
         phrase.Add(flexiblePhrase, Occur.SHOULD);
         return phrase;
     }

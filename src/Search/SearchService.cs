@@ -230,7 +230,7 @@ public sealed class SearchService(
         if (date is { Length: > 10 }) date = date[..10];
         // Prefix/suffix-aware snippet matching applies only in advanced mode with that flexibility
         // turned on.
-        var map = request.Mode == SearchMode.Advanced && request.Advanced?.Flexibility.PrefixSuffix == true;
+        var flexible = request.Mode == SearchMode.Advanced && request.Advanced?.Flexibility.PrefixSuffix == true;
         // RowLabel is the absolute rank in Persian digits, so the first row of page 2 at size 20
         // is labelled 21. A NaN score is reported as 0.
         return new SpeechSummary
@@ -246,7 +246,7 @@ public sealed class SearchService(
             SourceUrl = EmptyToNull(doc.Get("sourceUrl")),
             AudioUrl = EmptyToNull(doc.Get("audioUrl")),
             VideoUrl = EmptyToNull(doc.Get("videoUrl")),
-            Snippets = [SnippetBuilder.Build(text, field, built.Highlight, terms, map)],
+            Snippets = [SnippetBuilder.Build(text, field, built.Highlight, terms, flexible)],
             Reasons = terms.Select(term => new SearchReason { Term = term, Kind = "query" }).ToList(),
             Score = float.IsNaN(score) ? 0 : score,
             ExactPhrase = exactPhrase,

@@ -14,10 +14,10 @@ public static partial class SnippetBuilder
 {
     private const int WordsAround = 9;
 
-    public static SearchSnippet Build(string text, string field, HighlightSpec spec, IReadOnlyList<string> terms, bool map)
+    public static SearchSnippet Build(string text, string field, HighlightSpec spec, IReadOnlyList<string> terms, bool flexible)
     {
         var tokens = Analyze(text, field);
-        var marks = Marks(tokens, spec, map);
+        var marks = Marks(tokens, spec, flexible);
         var words = WordRegex().Matches(text).Select(match => (Start: match.Index, End: match.Index + match.Length)).ToArray();
         // With no match, the opening words unmarked, as PersianHighlighter.MakeSnippets does.
         if (marks.Count == 0)
@@ -78,10 +78,10 @@ public static partial class SnippetBuilder
     }
 
     // Character ranges of the original text to mark, in order and without overlaps.
-    private static List<(int Start, int End)> Marks(List<(string Term, int Start, int End)> tokens, HighlightSpec spec, bool map)
+    private static List<(int Start, int End)> Marks(List<(string Term, int Start, int End)> tokens, HighlightSpec spec, bool flexible)
     {
         var marked = new List<(int Start, int End)>();
-        var patterns = map ? spec.Phrases.SelectMany(phrase => phrase).Where(test => test.IsPattern).ToList() : [];
+        var patterns = flexible ? spec.Phrases.SelectMany(phrase => phrase).Where(test => test.IsPattern).ToList() : [];
         for (var i = 0; i < tokens.Count; i++)
         {
             if (spec.Terms.Contains(tokens[i].Term) || patterns.Any(test => test.Matches(tokens[i].Term)))
@@ -89,7 +89,7 @@ public static partial class SnippetBuilder
             foreach (var phrase in spec.Phrases)
             {
                 // A flexible phrase (one with pattern tests) marks only when prefix/suffix mapping is on.
-                if (i + phrase.Count > tokens.Count || (!map && phrase.Any(test => test.IsPattern)))
+                if (i + phrase.Count > tokens.Count || (!flexible && phrase.Any(test => test.IsPattern)))
                     continue;
                 if (phrase.Select((test, index) => test.Matches(tokens[i + index].Term)).All(matches => matches))
                     marked.Add((tokens[i].Start, tokens[i + phrase.Count - 1].End));

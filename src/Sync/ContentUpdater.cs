@@ -381,12 +381,12 @@ public sealed class ContentUpdater
 
         try
         {
-            var bundle = await client.GetBundleAsync(leader.ImageUrl.TrimStart('/'), null, cancellationToken);
+            var photo = await client.GetBundleAsync(leader.ImageUrl.TrimStart('/'), null, cancellationToken);
             // An empty body or one of 5,000,000 bytes or more is ignored and the stored portrait
             // is kept.
-            if (bundle.Length > 0 && bundle.Length < 5_000_000)
+            if (photo.Length > 0 && photo.Length < 5_000_000)
             {
-                _leaders.SetImage(leader.Id, bundle, leader.ImageUrl);
+                _leaders.SetImage(leader.Id, photo, leader.ImageUrl);
             }
         }
         catch (Exception exception) when (exception is HttpRequestException or InvalidOperationException or UriFormatException)
