@@ -500,8 +500,8 @@ GROUP BY c.surah, q.name, c.ayah_from ORDER BY c.surah, c.ayah_from
     /// <summary>
     /// This is the origin's grouping key. Latin commas are turned into Arabic commas, and the text
     /// before the first one is kept, trimmed. For example, "A, B" gives "A", and a null origin
-    /// gives "". The H-by-origin filter in CitationRecords repeats this expression. The two must
-    /// stay identical, or a group from CitationGroups will not find its own records.
+    /// gives "". The H-by-origin filter in CitationRecords matches on this same key, so a group
+    /// from CitationGroups finds its own records.
     /// </summary>
     private const string OriginKey = "TRIM(CASE WHEN INSTR(REPLACE(COALESCE(c.origin, ''), ',', '،'), '،') > 0 THEN SUBSTR(REPLACE(COALESCE(c.origin, ''), ',', '،'), 1, INSTR(REPLACE(COALESCE(c.origin, ''), ',', '،'), '،') - 1) ELSE REPLACE(COALESCE(c.origin, ''), ',', '،') END)";
 
@@ -521,7 +521,7 @@ GROUP BY c.surah, q.name, c.ayah_from ORDER BY c.surah, c.ayah_from
                     return "c.kind = 'Q' AND c.surah = $surah AND $ayah BETWEEN c.ayah_from AND c.ayah_to";
                 case "H" when filter.Origin is not null:
                     command.Parameters.AddWithValue("$origin", filter.Origin);
-                    return "c.kind = 'H' AND TRIM(CASE WHEN INSTR(REPLACE(COALESCE(c.origin, ''), ',', '،'), '،') > 0 THEN SUBSTR(REPLACE(COALESCE(c.origin, ''), ',', '،'), 1, INSTR(REPLACE(COALESCE(c.origin, ''), ',', '،'), '،') - 1) ELSE REPLACE(COALESCE(c.origin, ''), ',', '،') END) = $origin";
+                    return $"c.kind = 'H' AND {OriginKey} = $origin";
                 // With no origin, the speaker is matched. A null speaker matches citations with an
                 // empty or null speaker.
                 case "H":

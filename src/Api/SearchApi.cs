@@ -138,10 +138,9 @@ public static class SearchApi
     {
         // With no issues reported, a generic message with an empty path is used so the response
         // still has an error text.
-        var first = issues.FirstOrDefault() ?? new SearchIssue("", "درخواست جستجو معتبر نیست.");
-        // The Jalali date error is recognised only by its exact message text, so rewording that
-        // message in the parser turns it into INVALID_REQUEST.
-        string code = first.Message == "تاریخ شمسی معتبر نیست؛ از قالب ۱۴۰۳/۰۱/۰۱ استفاده کنید."
+        var first = issues.FirstOrDefault() ?? new SearchIssue("", SearchRequestParser.InvalidRequest);
+        // The Jalali date error is recognised by the parser's message for it.
+        string code = first.Message == SearchRequestParser.InvalidDate
             ? "INVALID_JALALI_DATE" : "INVALID_REQUEST";
         var details = new JsonArray([.. issues.Select(issue => new JsonObject
         {

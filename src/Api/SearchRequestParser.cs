@@ -226,7 +226,7 @@ public static class SearchRequestParser
         if (element.TryGetProperty("groups", out _))
         {
             var groups = new List<AdvancedGroup>();
-            foreach (var (groupElement, path) in r.Array(element, "groups", 5, "advanced"))
+            foreach (var (groupElement, path) in r.Array(element, "groups", AdvancedLogic.MaxGroups, "advanced"))
             {
                 if (!r.IsObject(groupElement, path))
                 {
@@ -240,7 +240,7 @@ public static class SearchRequestParser
                 };
                 // Each group needs between 1 and 6 rows. Violations are recorded as issues, but
                 // every row is still read so that further errors are reported too.
-                foreach (var (rowElement, rowPath) in r.Array(groupElement, "rows", 6, path, required: true, min: 1))
+                foreach (var (rowElement, rowPath) in r.Array(groupElement, "rows", AdvancedLogic.MaxRowsPerGroup, path, required: true, min: 1))
                 {
                     if (!r.IsObject(rowElement, rowPath))
                     {
@@ -262,7 +262,7 @@ public static class SearchRequestParser
 
             // The limit on the total row count is separate from the per-group limit of 6: five
             // groups of 6 rows (30) pass each group check but fail this one.
-            if (groups.Sum(group => group.Rows.Count) > 15)
+            if (groups.Sum(group => group.Rows.Count) > AdvancedLogic.MaxRows)
             {
                 r.Issue("advanced.groups", TooManyConditions);
             }

@@ -36,7 +36,7 @@ public sealed class DesktopHost : IDisposable
     public DesktopHost(string? dataDirectory, string? userDirectory, string appVersion, bool startUpdates = true)
     {
         AppVersion = appVersion;
-        var userPath = userDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dorvitix");
+        var userPath = userDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppPaths.AppName);
         Directory.CreateDirectory(userPath);
         _settingsPath = Path.Combine(userPath, "settings.json");
         Settings = LoadSettings(_settingsPath);
@@ -44,7 +44,7 @@ public sealed class DesktopHost : IDisposable
         // content.db.
         var dataPath = dataDirectory ?? Settings.DataDirectory;
         if (string.IsNullOrWhiteSpace(dataPath) || !File.Exists(Path.Combine(dataPath, "content.db")))
-            dataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Dorvitix", "data");
+            dataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), AppPaths.AppName, "data");
 
         Paths = new AppPaths(dataPath, userPath);
         Paths.EnsureDirectories();

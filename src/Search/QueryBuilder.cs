@@ -211,7 +211,7 @@ public static class QueryBuilder
         either.Add(RowClause(exact, row, flexible, formsPerWord, named, highlight), Occur.SHOULD);
         // Title matches pass a null highlight so that only body hits are highlighted. They do
         // still add to named.
-        either.Add(RowClause("title_exact", row, flexible, formsPerWord, named, highlight: null), Occur.SHOULD);
+        either.Add(RowClause(KeywordQuery.TitleField, row, flexible, formsPerWord, named, highlight: null), Occur.SHOULD);
         return either;
     }
 
