@@ -100,7 +100,7 @@ ORDER BY t.id
 
         var themes = Themes(connection, out _);
 
-        JsonObject Link(Microsoft.Data.Sqlite.SqliteDataReader reader) => new()
+        JsonObject Link(SqliteDataReader reader) => new()
         {
             ["id"] = reader.GetString(0), ["label"] = reader.GetString(1),
         };
@@ -167,7 +167,7 @@ GROUP BY year ORDER BY year
         return array;
     }
 
-    private static LinkRow ReadLink(Microsoft.Data.Sqlite.SqliteDataReader reader) => new(
+    private static LinkRow ReadLink(SqliteDataReader reader) => new(
         reader.GetString(0), reader.GetString(1), reader.GetString(2), reader.GetString(3), Sql.Str(reader, 4), Sql.Str(reader, 5), SiteData.DateOrNull(Sql.Str(reader, 6)),
         reader.GetInt32(7), reader.GetInt32(8), reader.GetInt32(9), Sql.Str(reader, 10),
         reader.IsDBNull(11) ? null : reader.GetInt32(11), reader.IsDBNull(12) ? null : reader.GetInt32(12) != 0);
@@ -389,14 +389,13 @@ WHERE c.speech_id = $id ORDER BY c.paragraph, c.ev_start
                 // Citation offsets are clamped to the paragraph the same way link offsets are.
                 var start = Math.Clamp(reader.GetInt32(9), 0, text.Length);
                 var end = Math.Clamp(reader.GetInt32(10), start, text.Length);
-                var obj = new JsonObject
+                return new JsonObject
                 {
                     ["kind"] = reader.GetString(0), ["paragraph"] = paragraph, ["surah"] = Sql.Int(reader, 2),
                     ["ayahFrom"] = Sql.Int(reader, 3), ["ayahTo"] = Sql.Int(reader, 4), ["surahName"] = Sql.Str(reader, 5),
                     ["speaker"] = Sql.Str(reader, 6), ["origin"] = Sql.Str(reader, 7), ["poet"] = Sql.Str(reader, 8),
                     ["quote"] = text[start..end],
                 };
-                return obj;
             });
 
         var relatedRows = Sql.Rows(connection, """
@@ -408,7 +407,7 @@ WHERE r.speech_id = $id ORDER BY r.score DESC
             reader => (
                 Id: reader.GetString(0), Title: reader.GetString(1), Leader: reader.GetString(2),
                 Category: Sql.Str(reader, 3), Date: SiteData.JalaliOf(Sql.Str(reader, 4), Sql.Str(reader, 6)),
-                Shared: Sql.JsonList(reader, 5))).ToList();
+                Shared: Sql.JsonList(reader, 5)));
         var labels = new Dictionary<string, string>();
         var needed = relatedRows.SelectMany(row => row.Shared).Distinct().ToList();
         // The lookup is skipped when no shared ids exist, which avoids an empty IN list.

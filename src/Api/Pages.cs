@@ -187,10 +187,10 @@ public static class Pages
         // Without a chosen speaker, origin or poet, the hadith and poetry tabs
         // open on the first named group.
         if (tab == "hadith" && speaker == null && origin == null && groups["speakers"]!.AsArray().Count > 0)
-            speaker = Pages.FirstGroupKey(groups["speakers"]!.AsArray());
+            speaker = FirstGroupKey(groups["speakers"]!.AsArray());
         // Poetry only defaults a poet, because origin filters apply to hadith alone.
         if (tab == "poetry" && poet == null && groups["poets"]!.AsArray().Count > 0)
-            poet = Pages.FirstGroupKey(groups["poets"]!.AsArray());
+            poet = FirstGroupKey(groups["poets"]!.AsArray());
         // A group whose key is empty travels in the query as "_", because an empty parameter could
         // not be told apart from no choice; Decode turns it back into the empty key before
         // filtering.

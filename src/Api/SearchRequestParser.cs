@@ -64,8 +64,8 @@ public static class SearchRequestParser
             Advanced = Advanced(r, root),
             AdvancedTranslated = AdvancedTranslated(r, root),
             SemanticThreshold = r.Int(root, "semanticThreshold", 90, 25, 90),
-            ExcludedSemanticTerms = ((r.StringList(root, "excludedSemanticTerms", 50, 0, 100) ?? new())
-                .Select(PersianNormalizer.Normalize)).ToList(),
+            ExcludedSemanticTerms = (r.StringList(root, "excludedSemanticTerms", 50, 0, 100) ?? new())
+                .Select(PersianNormalizer.Normalize).ToList(),
             Page = r.Int(root, "page", 1, 1, 500),
             PageSize = r.Int(root, "pageSize", 20, 1, 100),
             Sort = r.Enum(root, "sort", SearchSort.Relevance,
@@ -98,15 +98,13 @@ public static class SearchRequestParser
         // all blank still counts as having no clause and gets the EmptyQuery issue.
         request.Clauses = request.Clauses.Where(c => c.Term.Length > 0).ToList();
 
-        var newIssues = new List<SearchIssue>();
         // Both dates are normalized before either result is checked. When both fail, only dateFrom
         // is reported, because the path depends on fromOk alone.
         var dateFrom = NormalizeDate(request.DateFrom, out var fromOk);
         var dateTo = NormalizeDate(request.DateTo, out var toOk);
         if (!fromOk || !toOk)
         {
-            newIssues.Add(new SearchIssue(fromOk ? "dateTo" : "dateFrom", InvalidDate));
-            return (null, newIssues);
+            return (null, new List<SearchIssue> { new(fromOk ? "dateTo" : "dateFrom", InvalidDate) });
         }
 
         request.DateFrom = dateFrom;
@@ -398,7 +396,6 @@ public static class SearchRequestParser
         public List<string>? StringList(JsonElement parent, string name, int maxItems, int minLength,
             int maxLength, string? path = null, bool required = false, int min = 0)
         {
-            var whole = Join(path, name);
             var items = Array(parent, name, maxItems, path, required, min);
             // An empty list is returned as null only when the property is absent. An explicit []
             // or a wrong-typed value gives an empty list.

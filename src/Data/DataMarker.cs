@@ -19,8 +19,7 @@ public sealed class DataMarker
     public static void Write(string dataDirectory, long? contentSeq, string? indexVersion)
     {
         // A missing sequence is written as 0.
-        var seq = contentSeq ?? 0;
-        var marker = new DataMarker { ContentSeq = seq, IndexVersion = indexVersion, WrittenAt = DateTime.UtcNow.ToString("O") };
+        var marker = new DataMarker { ContentSeq = contentSeq ?? 0, IndexVersion = indexVersion, WrittenAt = DateTime.UtcNow.ToString("O") };
         // The file uses the short names schema, content, index and writtenAt, not the property
         // names.
         var json = JsonSerializer.Serialize(new { schema = marker.Schema, content = marker.ContentSeq, index = marker.IndexVersion, writtenAt = marker.WrittenAt }, new JsonSerializerOptions { WriteIndented = true });

@@ -17,9 +17,9 @@ public static partial class JalaliCalendarHelper
         if (!match.Success)
             return null;
 
-        var year = int.Parse(match.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
-        var month = int.Parse(match.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture);
-        var day = int.Parse(match.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture);
+        var year = int.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
+        var month = int.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture);
+        var day = int.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture);
 
         try
         {
@@ -35,7 +35,7 @@ public static partial class JalaliCalendarHelper
 
             // The result is a Gregorian DateTime at midnight, formatted with invariant digits.
             var date = Calendar.ToDateTime(year, month, day, 0, 0, 0, 0);
-            return date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+            return date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         }
         catch (ArgumentOutOfRangeException)
         {
@@ -53,7 +53,7 @@ public static partial class JalaliCalendarHelper
         var datePart = value.Length >= 10 ? value[..10] : value;
         // Only the first ten characters are used, so a time or offset after the date is ignored.
         // Input shorter than a full date fails to parse and returns null.
-        if (!DateTime.TryParse(datePart + "T12:00:00Z", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out var date))
+        if (!DateTime.TryParse(datePart + "T12:00:00Z", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var date))
             return null;
 
         var year = Calendar.GetYear(date);
@@ -77,9 +77,9 @@ public static partial class JalaliCalendarHelper
         // Unlike JalaliToIso, the parts are returned without any range check, so a month of 13
         // passes.
         return (
-            int.Parse(match.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture),
-            int.Parse(match.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture),
-            int.Parse(match.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture));
+            int.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture),
+            int.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture),
+            int.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture));
     }
 
     public static int TodayJalaliYear()

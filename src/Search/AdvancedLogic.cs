@@ -162,7 +162,7 @@ public static class AdvancedLogic
     /// </summary>
     private static void AddOnce(List<string> list, string value)
     {
-        if (!list.Contains(value, System.StringComparer.Ordinal))
+        if (!list.Contains(value, StringComparer.Ordinal))
         {
             list.Add(value);
         }

@@ -7,7 +7,7 @@ public sealed record BookFilter(
     IReadOnlyList<string> Exclude)                    // ...and drop these
 {
     // No restriction at all — the whole corpus.
-    public static readonly BookFilter None = new((IReadOnlyList<string>?)null, Array.Empty<string>());
+    public static readonly BookFilter None = new(null, Array.Empty<string>());
 
     // The filter for one leader. A leader named in `booksOnly` gets a whitelist of its own
     // books minus the excluded ones; any other leader gets no whitelist and its excluded

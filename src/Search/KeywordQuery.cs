@@ -208,7 +208,7 @@ public static partial class KeywordQuery
     public static List<Query> ExactPhraseClauses(string field, string phrase)
     {
         return EzafeVariants(phrase)
-            .Select(variant => (Query?)QueryBuilder.MatchPhrase(field, QueryBuilder.Tokens(field, variant), 0, 1f))
+            .Select(variant => QueryBuilder.MatchPhrase(field, QueryBuilder.Tokens(field, variant), 0, 1f))
             .OfType<Query>()
             .ToList();
     }
@@ -255,7 +255,7 @@ public static partial class KeywordQuery
     private static Query NearPhrase(string field, string phrase, int slop)
     {
         return AnyOf(ArticleVariants(phrase)
-            .Select(variant => (Query?)QueryBuilder.MatchPhrase(field, QueryBuilder.Tokens(field, variant), slop, 1f))
+            .Select(variant => QueryBuilder.MatchPhrase(field, QueryBuilder.Tokens(field, variant), slop, 1f))
             .OfType<Query>()
             .ToList());
     }
@@ -302,7 +302,7 @@ public static partial class KeywordQuery
             .Where(item =>
             {
                 var words = ItemWords(item);
-                return words == null || words.Length != 1 || !articled.Contains(words[0]);
+                return words.Length != 1 || !articled.Contains(words[0]);
             }));
         // The rest may be only punctuation, and in that case no clause is added for it.
         if (LetterOrDigit().IsMatch(rest))

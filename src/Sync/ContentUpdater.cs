@@ -199,8 +199,7 @@ public sealed class ContentUpdater
 
             _search.Commit();
 
-            var applied = delta.Upserts.Count + delta.Deletes.Count;
-            journal.Applied += applied;
+            journal.Applied += delta.Upserts.Count + delta.Deletes.Count;
             // A page without a next cursor keeps the previous one; combined with the exit check
             // below, that also ends the loop.
             journal.Cursor = delta.NextCursor ?? journal.Cursor;
