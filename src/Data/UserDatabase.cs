@@ -4,8 +4,8 @@ using Microsoft.Data.Sqlite;
 namespace Dorvitix.Core.Data;
 
 /// <summary>
-/// The learner's own tables — bookmarks, search history, recently opened speeches — kept apart from
-/// the builder's index so that rebuilding (or deleting) one never touches the other.
+/// The user's own tables — bookmarks, search history, recently opened speeches — kept apart from
+/// the content database so that rebuilding (or deleting) one never touches the other.
 /// </summary>
 public sealed class UserDatabase : IDisposable
 {
@@ -56,7 +56,7 @@ CREATE TABLE IF NOT EXISTS recent_speeches (
         AddParagraphColumns();
     }
 
-    /// <summary>Add the excerpt character-range columns to an existing table, for databases created before them.</summary>
+    /// <summary>Add the paragraph-range columns to an existing bookmarks table, for databases created before them.</summary>
     private void AddParagraphColumns()
     {
         // Each column is checked separately, so a database that has only one of the two columns

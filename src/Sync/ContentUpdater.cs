@@ -262,7 +262,7 @@ public sealed class ContentUpdater
     }
 
     /// <summary>
-    /// Downloads the search book when the server's index version differs from the local one, and the verse
+    /// Downloads the index bundle when the server's index version differs from the local one, and the verse
     /// corpus when it is missing locally.
     /// </summary>
     private async Task ApplyIndexAsync(
@@ -279,7 +279,7 @@ public sealed class ContentUpdater
 
         if (index.Version != _index.Version)
         {
-            // Load the book off the UI thread. The before/after part counts are published as the gain.
+            // Load the bundle off the UI thread. The before/after part counts are published as the gain.
             var before = _index.Counts;
             progress?.Report(Step(result, "در حال دریافت پژوهش‌یار…"));
             var bundle = await client.GetBundleAsync("api/desktop/index",
