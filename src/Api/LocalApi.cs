@@ -349,14 +349,14 @@ public sealed class LocalApi
         {
             // A bookmark whose speech is no longer in the database is still listed, with null
             // title, leader and date.
-            var known = info.TryGetValue(row.SpeechId, out var text);
+            var known = info.TryGetValue(row.SpeechId, out var speech);
             return (JsonNode)new JsonObject
             {
                 ["id"] = row.Id,
                 ["speechId"] = row.SpeechId,
-                ["title"] = known ? text.Title : null,
-                ["leaderName"] = known ? text.Leader : null,
-                ["dateJalali"] = known ? text.JalaliDate : null,
+                ["title"] = known ? speech.Title : null,
+                ["leaderName"] = known ? speech.Leader : null,
+                ["dateJalali"] = known ? speech.JalaliDate : null,
                 ["excerpt"] = row.Excerpt,
                 ["note"] = row.Note ?? "",
                 ["paragraphFrom"] = row.ParagraphFrom,

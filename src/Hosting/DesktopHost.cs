@@ -81,14 +81,14 @@ public sealed class DesktopHost : IDisposable
 
     private void PrepareData()
     {
-        var restored = Speeches.BackfillDerived();
+        var backfilled = Speeches.BackfillDerived();
         using var command = Content.Connection.CreateCommand();
 
         // True when index links exist but none are live, meaning the live set has to be rebuilt
         // from them.
         command.CommandText = "SELECT EXISTS(SELECT 1 FROM index_links) AND NOT EXISTS(SELECT 1 FROM index_links_live)";
         var liveLinksMissing = Convert.ToInt32(command.ExecuteScalar()) == 1;
-        if (restored <= 0 && !liveLinksMissing) return;
+        if (backfilled <= 0 && !liveLinksMissing) return;
 
         // The rebuild runs in one batch, so a failure rolls back and leaves the previous live
         // links in place.
